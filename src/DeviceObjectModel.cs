@@ -233,7 +233,7 @@ namespace TALTEVAN
 
         public bool SendCommand(string text)
         {
-            if (ClientConnection.connected())
+            if ((ClientConnection != null) && ClientConnection.connected())
                 ClientConnection.Send(text);
             else
                 return false;

@@ -198,6 +198,43 @@ namespace TALTEVAN
             return data;
         }
 
+        public Boolean binaryXFER(UInt32 address, Byte[] b, binaryXferCallback bxCb, Object userArg)
+        {
+            UInt32 dataSent = 0;
+            Boolean result = true;
+            int iTimeout;
+
+            while (dataSent < b.Length)
+            {
+                UInt32 chunkSize = (((UInt32)b.Length - dataSent) > BINARYXFER_CHUNK_SIZE) ? BINARYXFER_CHUNK_SIZE : ((UInt32)b.Length - dataSent);
+                Byte[] chunk = new Byte[chunkSize];
+                Array.Copy(b, dataSent, chunk, 0, chunkSize);
+                iTimeout = 0;
+                String snd_string = String.Format("BINXFER:{0:X8}:{1}", (address + dataSent), Base64Encode(chunk));
+
+                pBinaryXferState = binaryXfer_state.BX_CHUNK_SENT;
+                Send(snd_string);
+                while ((pBinaryXferState == binaryXfer_state.BX_CHUNK_SENT) && (iTimeout < 100))
+                {
+                    System.Threading.Thread.Sleep(50);
+                    iTimeout++;
+                }
+
+                if ((pBinaryXferState != binaryXfer_state.BX_ACK_RECV) ||
+                    (pBinaryACKRxCRC != calcCRC(chunk)))
+                {
+                    result = false;
+                    break;
+                }
+
+                dataSent += chunkSize;
+                if (bxCb != null)
+                    bxCb(userArg, dataSent);
+            }
+            pBinaryXferState = binaryXfer_state.BX_IDLE;
+            return result;
+        }
+
         public bool PostXFER(UInt32 address, Byte[] b, binaryXferCallback bxCb, Object userArg)
         {
             int iTimeout;
