@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
-using WpfAppBinding;
 using TALTEVAN.APIInteraction;
 using System.ComponentModel;
 using Microsoft.Win32;

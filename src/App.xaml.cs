@@ -7,6 +7,10 @@ namespace TALTEVAN
     /// </summary>
     public partial class App : Application
     {
+        public App()
+        {
+            EmbeddedAssembly.Load("TALTEVAN.Newtonsoft.Json.dll", "Newtonsoft.Json.dll");
+        }
     }
 
 }

@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.Collections.ObjectModel;
 using TALTEVAN.APIInteraction;
 using System.Windows;
-using DeviceObjectModel;
 
 namespace TALTEVAN
 {

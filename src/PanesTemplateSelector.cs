@@ -32,6 +32,8 @@ namespace TALTEVAN
                 return ASCIILogsViewTemplate;
             if (item is DevicesViewModel)
                 return DevicesViewTemplate;
+            if (item is DeviceSecurityAppletViewModel)
+                return DeviceSecurityAppletTemplate;
 
             return base.SelectTemplate(item, container);
         }

@@ -21,6 +21,8 @@ namespace TALTEVAN
         
     }
 
+    public delegate void DiscoveredDeviceHandler(object sender, DiscoveredDeviceEventArgs e);
+
     /// <summary>
     /// UDP discovery on port 3310: "DISCOVER\r\n" goes to the broadcast address of every local IPv4
     /// subnet and replies are raised through Discovered.

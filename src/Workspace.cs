@@ -109,7 +109,7 @@ namespace TALTEVAN
         }
 
         /// <summary>
-        /// Makes d the device shown by the signals and advanced panels. With needsConnect, the
+        /// Makes d the device shown by the signals, advanced and security panels. With needsConnect, the
         /// previously active device is disconnected and d is connected if it is not already. A null
         /// d clears both panels without touching any connection.
         /// </summary>
@@ -130,9 +130,10 @@ namespace TALTEVAN
                 // false, and blocks the calling thread.
                 System.Threading.Thread.Sleep(500);
             }
-            // Both panels are assigned even when d is null.
+            // The panels are assigned even when d is null.
             DeviceSignals.ActiveDevice = d;
             DeviceAdvanced.ActiveDevice = d;
+            DeviceSecurity.ActiveDevice = d;
         }
 
         /// <summary>
@@ -320,14 +321,14 @@ namespace TALTEVAN
         }
 
         /// <summary>
-        /// The tool panes come in a fixed order: devices, logs, signals, advanced.
+        /// The tool panes come in a fixed order: devices, logs, signals, advanced, security.
         /// </summary>
         public IEnumerable<ToolViewModel> Tools
         {
             get
             {
                 if (_tools == null)
-                    _tools = new ToolViewModel[] { Devices, ASCIILogs, DeviceSignals, DeviceAdvanced };
+                    _tools = new ToolViewModel[] { Devices, ASCIILogs, DeviceSignals, DeviceAdvanced, DeviceSecurity };
                 return _tools;
             }
         }
@@ -352,6 +353,16 @@ namespace TALTEVAN
                 if (_advanced == null)
                     _advanced = new DeviceConfigAppletViewModel(dbgMode);
                 return _advanced;
+            }
+        }
+
+        public DeviceSecurityAppletViewModel DeviceSecurity
+        {
+            get
+            {
+                if (_security == null)
+                    _security = new DeviceSecurityAppletViewModel(dbgMode);
+                return _security;
             }
         }
 
@@ -445,6 +456,21 @@ namespace TALTEVAN
             Devices.ClearDevices.Execute(null);
         }
 
+        /// <summary>
+        /// Asks for a catalogue image and restores the store from it; cancelling does nothing.
+        /// </summary>
+        private void OnRestoreCatalogueFromFile(object parameter)
+        {
+            Microsoft.Win32.OpenFileDialog openFile = new Microsoft.Win32.OpenFileDialog();
+            if (openFile.ShowDialog() == true)
+                APIInteraction.RestoreCatalogue.DoRestoreCatalogueFromFile(null, openFile.FileName);
+        }
+
+        private void OnRestoreCatalogueDefault(object parameter)
+        {
+            APIInteraction.RestoreCatalogue.DoRestoreCatalogueDefault(null);
+        }
+
         public ICommand AddManually
         {
             get
@@ -473,6 +499,26 @@ namespace TALTEVAN
                     _clearDevices = new RelayCommand((p) => OnClearDevices(p));
 
                 return _clearDevices;
+            }
+        }
+        public ICommand RestoreCatalogueFromFile
+        {
+            get
+            {
+                if (_restoreCatalogueFromFile == null)
+                    _restoreCatalogueFromFile = new RelayCommand((p) => OnRestoreCatalogueFromFile(p));
+
+                return _restoreCatalogueFromFile;
+            }
+        }
+        public ICommand RestoreCatalogueDefault
+        {
+            get
+            {
+                if (_restoreCatalogueDefault == null)
+                    _restoreCatalogueDefault = new RelayCommand((p) => OnRestoreCatalogueDefault(p));
+
+                return _restoreCatalogueDefault;
             }
         }
 
@@ -599,6 +645,7 @@ namespace TALTEVAN
         ToolViewModel[] _tools = null;
         DeviceSignalsAppletViewModel _signals = null;
         DeviceConfigAppletViewModel _advanced = null;
+        DeviceSecurityAppletViewModel _security = null;
         ASCIILogsViewModel _asciiLogs = null;
         DevicesViewModel _devices = null;
 
@@ -614,6 +661,8 @@ namespace TALTEVAN
         RelayCommand _addManually = null;
         RelayCommand _loadPulse = null;
         RelayCommand _clearDevices = null;
+        RelayCommand _restoreCatalogueFromFile = null;
+        RelayCommand _restoreCatalogueDefault = null;
         RelayCommand _discoverDevices = null;
         RelayCommand _sendCommand = null;
         RelayCommand _stopDiscoverDevices = null;
