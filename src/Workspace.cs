@@ -109,9 +109,9 @@ namespace TALTEVAN
         }
 
         /// <summary>
-        /// Makes d the device shown by the signals, advanced and security panels. With needsConnect, the
-        /// previously active device is disconnected and d is connected if it is not already. A null
-        /// d clears both panels without touching any connection.
+        /// Makes d the device shown by the signals, advanced and security panels. With needsConnect,
+        /// the previously active device is disconnected and d is connected if it is not already. A
+        /// null d clears the panels without touching any connection.
         /// </summary>
         public void UpdateActiveDevice(Device d, bool needsConnect = true)
         {
