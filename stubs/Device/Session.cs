@@ -17,6 +17,8 @@ namespace DeviceStandIn
         private static readonly byte[] LoginTail = { 0xAB, 0xCD, 0xEF, 0x55, 0xAA, 0xFE, 0xDC, 0xBA };
         private static readonly byte[] M0Tail = { 0xFE, 0xA5, 0x1B, 0x1E, 0x01, 0x23, 0x45, 0x67 };
         private static readonly byte[] M1Tail = { 0x5A, 0xFE, 0xB0, 0xA7, 0xBE, 0xA1, 0xAF, 0xEA };
+        private static readonly byte[] Special = { 0x00, 0x0D, 0x0A, 0xFE };
+        private static readonly byte[] Codes = { 0x30, 0x31, 0x32, 0xFE };
         private const uint WLAN_ADDRESS = 0x50000000;
         private const uint RCF_ADDRESS = 0x30000000;
 
@@ -406,10 +408,10 @@ namespace DeviceStandIn
             List<byte> line = new List<byte>();
             foreach (byte b in data)
             {
-                int i = Array.IndexOf(new byte[] { 0x00, 0x0D, 0x0A, 0xFE }, b);
+                int i = Array.IndexOf(Special, b);
                 if (i >= 0)
                     line.Add(0xFE);
-                line.Add(i < 0 ? b : new byte[] { 0x30, 0x31, 0x32, 0xFE }[i]);
+                line.Add(i < 0 ? b : Codes[i]);
             }
             line.Add(0x0A);
             return line.ToArray();
@@ -425,8 +427,8 @@ namespace DeviceStandIn
                     result.Add(data[i]);
                     continue;
                 }
-                int j = Array.IndexOf(new byte[] { 0x30, 0x31, 0x32, 0xFE }, data[++i]);
-                result.Add(j < 0 ? data[i] : new byte[] { 0x00, 0x0D, 0x0A, 0xFE }[j]);
+                int j = Array.IndexOf(Codes, data[++i]);
+                result.Add(j < 0 ? data[i] : Special[j]);
             }
             return result.ToArray();
         }
