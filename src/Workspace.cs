@@ -463,12 +463,12 @@ namespace TALTEVAN
         {
             Microsoft.Win32.OpenFileDialog openFile = new Microsoft.Win32.OpenFileDialog();
             if (openFile.ShowDialog() == true)
-                APIInteraction.RestoreCatalogue.DoRestoreCatalogueFromFile(null, openFile.FileName);
+                APIInteraction.RestoreCatalogue.DoRestoreCatalogueFromFile(Application.Current.MainWindow, openFile.FileName);
         }
 
         private void OnRestoreCatalogueDefault(object parameter)
         {
-            APIInteraction.RestoreCatalogue.DoRestoreCatalogueDefault(null);
+            APIInteraction.RestoreCatalogue.DoRestoreCatalogueDefault(Application.Current.MainWindow);
         }
 
         public ICommand AddManually

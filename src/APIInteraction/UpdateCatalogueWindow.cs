@@ -6,7 +6,7 @@ namespace TALTEVAN.APIInteraction
 {
     /// <summary>
     /// Modal progress window: runs the operation one step per timer tick until DoStep reports the
-    /// end, then closes. The caller reads the result from the operation.
+    /// end, then closes; closing it by hand stops the steps. The caller reads the result from the operation.
     /// </summary>
     public partial class UpdateCatalogueWindow : Window
     {
@@ -22,6 +22,7 @@ namespace TALTEVAN.APIInteraction
             timer = new DispatcherTimer();
             timer.Interval = TimeSpan.FromMilliseconds(10);
             timer.Tick += timer_Tick;
+            Closed += (sender, e) => timer.Stop();
             timer.Start();
         }
 

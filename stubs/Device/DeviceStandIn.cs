@@ -1,5 +1,5 @@
 // Device stand-in: plays one air-conditioning or IR gateway unit on this machine, so the tool can be
-// tried and tested without hardware. It answers the protocol as shared/PROTOCOL.md describes it
+// tried and tested without hardware. It answers what src/SyvavioClient.cs and src/SYVAVIODiscovery.cs send
 // (discovery on UDP, text lines on TCP, PIN login and encrypted session, binary transfer and dump,
 // IR learning, the WLAN firmware upload). It is not the unit's firmware: every answer is computed
 // from the identity it is given, its signal table, its configuration and its memory.

@@ -341,7 +341,12 @@ namespace DeviceStandIn
                         NetworkStream s = http.GetStream();
                         StringBuilder headers = new StringBuilder();
                         while (!headers.ToString().EndsWith("\r\n\r\n"))
-                            headers.Append((char)s.ReadByte());
+                        {
+                            int h = s.ReadByte();
+                            if (h < 0)
+                                return;
+                            headers.Append((char)h);
+                        }
                         string head = headers.ToString();
                         int at = head.IndexOf("Content-Length:", StringComparison.OrdinalIgnoreCase);
                         if (!head.StartsWith("POST /upload_file ") || at < 0)
