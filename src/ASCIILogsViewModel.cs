@@ -104,7 +104,7 @@ namespace TALTEVAN
 
             // BitmapImage.UriSource must be in a BeginInit/EndInit block.
             bi3.BeginInit();
-            bi3.UriSource = new Uri("pack://application:,,/Resources/Images/property-blue.png");
+            bi3.UriSource = new Uri("pack://application:,,,/Resources/Images/property-blue.png");
             bi3.EndInit(); 
             IconSource = bi3;
             dbgMode = _dbgMode;

@@ -230,22 +230,22 @@ namespace TALTEVAN
                     {
                         case DeviceObjectModel.DeviceTypes.DT_IR_WIFI:
                             {
-                                bmp.UriSource = new Uri("pack://application:,,/Resources/Images/IR-WIFI.png");
+                                bmp.UriSource = new Uri("pack://application:,,,/Resources/Images/IR-WIFI.png");
                                 break;
                             }
                         case DeviceObjectModel.DeviceTypes.DT_AC_:
                             {
-                                bmp.UriSource = new Uri("pack://application:,,/Resources/Images/AC_WIFI.png");
+                                bmp.UriSource = new Uri("pack://application:,,,/Resources/Images/AC_WIFI.png");
                                 break;
                             }
                         case DeviceObjectModel.DeviceTypes.DT_RC_:
                             {
-                                bmp.UriSource = new Uri("pack://application:,,/Resources/Images/RC_WIFI.png");
+                                bmp.UriSource = new Uri("pack://application:,,,/Resources/Images/RC_WIFI.png");
                                 break;
                             }
                         default:
                             {
-                                bmp.UriSource = new Uri("pack://application:,,/Resources/Images/unknown.png");
+                                bmp.UriSource = new Uri("pack://application:,,,/Resources/Images/unknown.png");
                                 break;
                             }
 

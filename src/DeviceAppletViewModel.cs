@@ -19,13 +19,13 @@ namespace TALTEVAN
 
         public DeviceAppletViewModel() : base("DeviceAppletViewModel")
         {
-            IconSource = ISC.ConvertFromInvariantString("pack://application:,,/Resources/Images/document.png") as ImageSource;
+            IconSource = ISC.ConvertFromInvariantString("pack://application:,,,/Resources/Images/document.png") as ImageSource;
             ContentId = DeviceAppletViewModel.AppletContentId;
         }
 
         protected DeviceAppletViewModel(string title) : base(title)
         {
-            IconSource = ISC.ConvertFromInvariantString("pack://application:,,/Resources/Images/document.png") as ImageSource;
+            IconSource = ISC.ConvertFromInvariantString("pack://application:,,,/Resources/Images/document.png") as ImageSource;
             ContentId = DeviceAppletViewModel.AppletContentId;
         }
 

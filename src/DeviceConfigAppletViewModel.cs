@@ -37,7 +37,7 @@ namespace TALTEVAN
         {
             ContentId = AdvancedAppletContentId;
             Title = "Configuration";
-            IconSource = ISC.ConvertFromInvariantString("pack://application:,,/Resources/Images/document.png") as ImageSource;
+            IconSource = ISC.ConvertFromInvariantString("pack://application:,,,/Resources/Images/document.png") as ImageSource;
             dbgMode = _dbgMode;
         }
 

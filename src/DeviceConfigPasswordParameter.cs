@@ -75,7 +75,7 @@ namespace TALTEVAN
                 {
                     BitmapImage img = new BitmapImage();
                     img.BeginInit();
-                    img.UriSource = new Uri("pack://application:,,/Resources/Images/showpassword.png");
+                    img.UriSource = new Uri("pack://application:,,,/Resources/Images/showpassword.png");
                     img.EndInit();
                     _showPasswordImage = img;
                 }
@@ -96,7 +96,7 @@ namespace TALTEVAN
                 {
                     BitmapImage img = new BitmapImage();
                     img.BeginInit();
-                    img.UriSource = new Uri("pack://application:,,/Resources/Images/hidepassword.png");
+                    img.UriSource = new Uri("pack://application:,,,/Resources/Images/hidepassword.png");
                     img.EndInit();
                     _hidePasswordImage = img;
                 }

@@ -21,7 +21,7 @@ namespace TALTEVAN
         public DeviceSecurityAppletViewModel(bool _dbgMode) : base("DeviceSecurityAppletViewModel")
         {
             ContentId = SecurityAppletContentId; Title = "Security";
-            IconSource = ISC.ConvertFromInvariantString("pack://application:,,/Resources/Images/document.png") as ImageSource;
+            IconSource = ISC.ConvertFromInvariantString("pack://application:,,,/Resources/Images/document.png") as ImageSource;
             dbgMode = _dbgMode;
         }
 

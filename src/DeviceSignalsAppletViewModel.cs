@@ -32,7 +32,7 @@ namespace TALTEVAN
             ContentId = SignalsAppletContentId;
             Title = "Signals";
 
-            IconSource = ISC.ConvertFromInvariantString("pack://application:,,/Resources/Images/document.png") as ImageSource;
+            IconSource = ISC.ConvertFromInvariantString("pack://application:,,,/Resources/Images/document.png") as ImageSource;
             dbgMode = _dbgMode;
    
         }

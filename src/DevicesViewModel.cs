@@ -41,7 +41,7 @@ namespace TALTEVAN
             ContentId = ToolContentId;
             BitmapImage bmi = new BitmapImage();
             bmi.BeginInit();
-            bmi.UriSource = new Uri("pack://application:,,/Resources/Images/property-blue.png");
+            bmi.UriSource = new Uri("pack://application:,,,/Resources/Images/property-blue.png");
             bmi.EndInit();
             IconSource = bmi;
             pInsertLog = insertLog;
