@@ -117,6 +117,8 @@ namespace TALTEVAN
             }
             catch
             {
+                if (pTCPClient != null)
+                    pTCPClient.Close();
                 pTCPClient = null;
                 pTCPStream = null;
                 pSReader = null;
@@ -132,7 +134,7 @@ namespace TALTEVAN
         {
             Boolean result = false;
 
-            if (!pIsConnected)
+            if (pTCPClient == null)
                 return false;
 
             pRxTask.CancelAsync();
@@ -150,6 +152,7 @@ namespace TALTEVAN
             result = true;
 
             pIsConnected = false;
+            pValidSession = false;
 
             return result;
         }
@@ -273,6 +276,7 @@ namespace TALTEVAN
             catch (Exception ee)
             {
                 System.Windows.MessageBox.Show("Unable to upload FW file: " + ee.Message);
+                return false;
             }
 
 
@@ -281,7 +285,10 @@ namespace TALTEVAN
 
         private void WebClientUploadDataCompleted(object sender, System.Net.UploadDataCompletedEventArgs e)
         {
-            System.Windows.MessageBox.Show("Firmware downloaded successfully. Device will be restarted");
+            if (e.Error != null)
+                System.Windows.MessageBox.Show("Unable to upload FW file: " + e.Error.Message);
+            else
+                System.Windows.MessageBox.Show("Firmware downloaded successfully. Device will be restarted");
         }
 
         private void WebClientUploadProgressChanged(object sender, System.Net.UploadProgressChangedEventArgs e)
@@ -844,6 +851,12 @@ namespace TALTEVAN
                             {
                                 worker.ReportProgress((Int32)0, escapedBuffer);
                             }
+                        }
+                        catch (System.IO.IOException)
+                        {
+                            // The unit closed the link or the network dropped: the link is down
+                            pIsConnected = false;
+                            break;
                         }
                         catch
                         {

@@ -38,7 +38,38 @@ namespace TALTEVAN.Tests
             }
             client = new SYVAVIOClient("127.0.0.1", (short)unit.Settings.Port,
                 (line, printable, encrypted) => received.Enqueue(Tuple.Create(Encoding.ASCII.GetString(line), encrypted)), null);
-            Assert.True(client.connect(false));
+            Assert.True(Connect());
+        }
+
+        /// <summary>
+        /// The link's receive callbacks go to the context current at connect; here they run at
+        /// once on the receiving thread, in order, as on an idle UI thread.
+        /// </summary>
+        private class InlineContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                d(state);
+            }
+        }
+
+        private bool Connect()
+        {
+            SynchronizationContext previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new InlineContext());
+            try
+            {
+                if (!client.connect(false))
+                    return false;
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+            // The receive loop may first sleep a second: wait until it reads, as a login's waits are short.
+            int ids = received.Count(l => l.Item1.StartsWith("ID:"));
+            client.Send("ID");
+            return SpinWait.SpinUntil(() => received.Count(l => l.Item1.StartsWith("ID:")) > ids, 5000);
         }
 
         public void Dispose()
@@ -84,6 +115,23 @@ namespace TALTEVAN.Tests
         public void LoginWithAWrongPinFails()
         {
             Assert.False(client.Login(1357));
+        }
+
+        [Fact]
+        public void LoginAgainAfterReconnectingWithoutLogout()
+        {
+            Assert.True(client.Login(2468));
+            client.disconnect();
+            Assert.True(SpinWait.SpinUntil(Connect, 5000));
+            Assert.True(client.Login(2468));
+        }
+
+        [Fact]
+        public void TheLinkIsDownOnceTheUnitClosesIt()
+        {
+            unit.Stop();
+
+            Assert.True(SpinWait.SpinUntil(() => !client.connected(), 5000));
         }
 
         [Fact]

@@ -129,6 +129,7 @@ namespace DeviceStandIn
         private const int PAGE = 4096;
         private TcpListener listener;
         private UdpClient discovery;
+        private readonly List<TcpClient> clients = new List<TcpClient>();
 
         public Unit(UnitSettings settings)
         {
@@ -165,11 +166,16 @@ namespace DeviceStandIn
             }
         }
 
+        /// <summary>
+        /// Like a unit switched off: the listeners and every open connection are closed.
+        /// </summary>
         public void Stop()
         {
             listener.Stop();
             if (discovery != null)
                 discovery.Close();
+            lock (clients)
+                clients.ForEach(c => c.Close());
         }
 
         private void Accept()
@@ -179,6 +185,8 @@ namespace DeviceStandIn
                 while (true)
                 {
                     TcpClient client = listener.AcceptTcpClient();
+                    lock (clients)
+                        clients.Add(client);
                     Session session = new Session(this, client);
                     new Thread(session.Run) { IsBackground = true }.Start();
                 }
