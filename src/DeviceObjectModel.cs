@@ -32,7 +32,7 @@ namespace TALTEVAN
 
         private bool cfgSent;
 
-        private bool _stopMonitor = false;
+        private volatile bool _stopMonitor = false;
         private bool _fullConnect = false;
 
         private readonly MemorySetter _memset;
@@ -211,6 +211,7 @@ namespace TALTEVAN
                     return true;
                 else
                 {
+                    ClientConnection.disconnect();
                     ClientConnection = null;
                     return Connect();
                 }
@@ -242,7 +243,7 @@ namespace TALTEVAN
 
         private void MonitorTCPClient()
         {
-            while ((ClientConnection != null) && (!_stopMonitor))
+            while ((ClientConnection != null) && (!_stopMonitor) && (TCPMonitor == Thread.CurrentThread))
             {
                 if (_stopMonitor)
                     return;
@@ -284,10 +285,9 @@ namespace TALTEVAN
             {
                 ClientConnection.binaryXFER(t.Item1, t.Item2, binaryXferCallback, tData);
             }
-            else
+            else if (Connect())
             {
-                Connect();
-
+                ClientConnection.binaryXFER(t.Item1, t.Item2, binaryXferCallback, tData);
             }
         }
 
@@ -327,9 +327,9 @@ namespace TALTEVAN
             {
                 ClientConnection.PostXFER(t.Item1, t.Item2, binaryXferCallback, tData);
             }
-            else
+            else if (Connect())
             {
-                Connect();
+                ClientConnection.PostXFER(t.Item1, t.Item2, binaryXferCallback, tData);
             }
         }
 
@@ -557,11 +557,11 @@ namespace TALTEVAN
                         DeviceInfo = getByteArrayFromHexString(_value);
                         break;
                     case "AMBTEMPOFFSET":
-                        if (_value == "0")
+                        if (_value == "0" || _value == "")
                             ShiftTemperature = _value;
                         else
                             ShiftTemperature = _value.Substring(0, _value.Length - 1);
-                        CfgParams[2].SetValue(_value);
+                        CfgParams[2].SetValue(ShiftTemperature);
                         List<string> comboitems = new List<string>();
                         comboitems.Add("-5");
                         comboitems.Add("-4");
@@ -764,6 +764,7 @@ namespace TALTEVAN
                 CloseFlag = true;
                 ClientConnection.disconnect();
                 ClientConnection = null;
+                _fullConnect = false;
                 Available = false;
                 NonReconnect = true;
                 MessageBox.Show("Connection rejected with device " + Reference + ": Max Connections. If you want to reconnect, click on the device again.", "Attention", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -777,6 +778,7 @@ namespace TALTEVAN
                 CloseFlag = true;
                 ClientConnection.disconnect();
                 ClientConnection = null;
+                _fullConnect = false;
                 Available = false;
                 MessageBox.Show("Firmware transfer finished, device will be restarted. Please, press on refresh button", "Transfer finished", MessageBoxButton.OK, MessageBoxImage.Information);
                 NeedRefresh = true;
@@ -1113,6 +1115,9 @@ namespace TALTEVAN
                 }
                 catch
                 {
+                    if (pinnedMemoryData.IsAllocated)
+                        pinnedMemoryData.Free();
+
                     // If we are not allowed to access to the memory pointer, then let's use the standard secure code to fill with 0xff
                     int i = 0;
                     while (i < rcfTransmitData.Length)

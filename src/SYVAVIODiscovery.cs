@@ -50,6 +50,7 @@ namespace TALTEVAN
                 udpListener.Close();
             udpListener = new UdpClient(3310);
             udpListener.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, false);
+            udpListener.EnableBroadcast = true;
             isRunning = true;
             if (bgTimer == null)
             {
