@@ -156,6 +156,11 @@ namespace TALTEVAN.APIInteraction
                         picVersionAsInt = (ushort)((picVersionParts[0]) << 8 | (picVersionParts[1]));
                     }
                 }
+                else
+                {
+                    resultMessage = "Wrong 'picVersion'";
+                    return false;
+                }
             }
             // This check is reached after a successful version parse as well, because the chain
             // above returns only on failure.

@@ -82,9 +82,10 @@ namespace TALTEVAN.APIInteraction
         private bool DownloadFile(string uri, out byte[] file, out string resultMessage)
         {
             file = null;
+            string tempPath = null;
             try
             {
-                string tempPath = Path.GetTempFileName();
+                tempPath = Path.GetTempFileName();
                 uri = uri.Replace('\\', '/');
                 client.Headers.Add(HttpRequestHeader.UserAgent, userAgent);
                 client.DownloadFile(uri, tempPath);
@@ -93,6 +94,7 @@ namespace TALTEVAN.APIInteraction
             }
             catch (Exception e)
             {
+                if (tempPath != null && File.Exists(tempPath)) File.Delete(tempPath);
                 resultMessage = string.Format("{0} '{1}':\n{2}", TALTEVAN.Properties.Resources.ResourceManager.GetString("text068"), uri, e.Message);
                 return false;
             }

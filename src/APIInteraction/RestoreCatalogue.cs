@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows;
 using TALTEVAN.Properties;
 
@@ -91,7 +92,8 @@ namespace TALTEVAN.APIInteraction
                                 SetResultAndEnd(false, "No restore image available!");
                                 break;
                             }
-                            catalogueImageFilePath = files[files.Length - 1];
+                            // The latest image is the one added last
+                            catalogueImageFilePath = files.OrderBy(f => File.GetCreationTimeUtc(f)).Last();
                         }
 
                         step++;

@@ -102,7 +102,7 @@ namespace TALTEVAN.APIInteraction
 
                 case 1:
                     // Get info.xml
-                    if (!httpClient.Get("http://ota.vendor.example/ota/wmp/info.xml", out file, out message))
+                    if (!httpClient.Get("https://ota.vendor.example/ota/wmp/info.xml", out file, out message))
                     {
                         SetResultAndEnd(false, message);
                     }
@@ -182,6 +182,8 @@ namespace TALTEVAN.APIInteraction
                                         tempFilesPaths.Add(fw.Family.ToString(), Path.GetTempFileName());
                                         File.WriteAllBytes(tempFilesPaths[fw.Family.ToString()], file);
                                     }
+                                    if (hasEnded)
+                                        break;
 
                                     bool wlan3Saved = false;
                                     byte[] wlan3 = new byte[0];
@@ -207,6 +209,8 @@ namespace TALTEVAN.APIInteraction
                                         tempFilesPaths.Add(fw.Family.ToString(), Path.GetTempFileName());
                                         File.WriteAllBytes(tempFilesPaths[fw.Family.ToString()], file);
                                     }
+                                    if (hasEnded)
+                                        break;
                                     step++;
                                 }
                             }
@@ -310,6 +314,11 @@ namespace TALTEVAN.APIInteraction
                     break;
             }
 
+            // An operation that ended early leaves no temp files either
+            if (hasEnded)
+                foreach (string path in tempFilesPaths.Values)
+                    if (File.Exists(path)) File.Delete(path);
+
             if (step > 5) progressPercent = 100;
             else progressPercent = step * 100 / 5;
 
@@ -398,6 +407,11 @@ namespace TALTEVAN.APIInteraction
                                     string key = buildPicKey(lstFam[indexCatalogue]);
                                     tempFilesPaths.Add(key, Path.GetTempFileName());
                                     File.WriteAllBytes(tempFilesPaths[key], file);
+                                }
+                                else
+                                {
+                                    SetResultAndEnd(false, resultMessage);
+                                    break;
                                 }
                             }
                         }
@@ -531,6 +545,11 @@ namespace TALTEVAN.APIInteraction
                 resultOk = false;
                 hasEnded = true;
             }
+
+            // An operation that ended early leaves no temp files either
+            if (hasEnded)
+                foreach (string path in tempFilesPaths.Values)
+                    if (File.Exists(path)) File.Delete(path);
 
             if (step > 8) progressPercent = 100;
             else progressPercent = step * 100 / 8;

@@ -170,6 +170,7 @@ namespace Jalvirix.IRRecognition
 			string resultMessage;
 			if (!TryParseResultJsonFile(tempFile, out irResult, out resultMessage))
             {
+                if (File.Exists(tempFile)) File.Delete(tempFile);
                 error = IrRecognizerError.CouldNotParseResponse;
                 return recognizedRcfs;
             }
