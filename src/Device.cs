@@ -121,8 +121,8 @@ namespace TALTEVAN
 
         public bool NonReconnect
         {
-            get { return Tag.IsManual; }
-            set { Tag.IsManual = value; }
+            get { return Tag.NonReconnect; }
+            set { Tag.NonReconnect = value; }
         }
 
         public string ShiftTemperature

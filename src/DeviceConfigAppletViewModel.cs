@@ -556,7 +556,9 @@ namespace TALTEVAN
                     d.Tag.NeedRefresh = false;
                     _advParams.Clear();
                     // Replaces any earlier callback on the device, so only this applet receives
-                    // its info notifications.
+                    // its info notifications; the unit shown before no longer sends them here.
+                    if (_device != null && _device.MAC != d.MAC)
+                        _device.Tag.InfoNotifyCb = null;
                     d.Tag.InfoNotifyCb = new DeviceObjectModel.InfoNotify(InfoNotifyCb);
                     _advParams.Add(new DeviceConfigStringParameter { Name = "Name", Value = d.Name, ReadOnly = true });
                     _advParams.Add(new DeviceConfigStringParameter { Name = "Reference", Value = d.Reference, ReadOnly = true });
@@ -867,10 +869,9 @@ namespace TALTEVAN
             }
         }
         /// <summary>
-        /// Returns -1, 0 or 1. The version with more dot-separated parts always counts as newer,
-        /// whatever the numbers, so "1.9.9" is newer than "2.0". Versions of equal length compare
-        /// part by part: "1.10" is newer than "1.9". Any exception, such as a null string, gives 0,
-        /// which counts as equal and raises no prompt.
+        /// Returns -1, 0 or 1. Versions compare part by part, a missing part counting as 0: "1.10"
+        /// is newer than "1.9", "2.0" is newer than "1.9.9" and equal to "2.0.0". Any exception,
+        /// such as a null string, gives 0, which counts as equal and raises no prompt.
         /// </summary>
         private int compareVersions(string a, string b)
         {
@@ -878,11 +879,10 @@ namespace TALTEVAN
             {
                 int[] a1 = parseVersion(a);
                 int[] b1 = parseVersion(b);
-                // Lengths first, in case the one is longer.
-                if (a1.Length > b1.Length)
-                    return 1;
-                if (a1.Length < b1.Length)
-                    return -1;
+                // The shorter one is padded with zero parts.
+                int length = Math.Max(a1.Length, b1.Length);
+                Array.Resize(ref a1, length);
+                Array.Resize(ref b1, length);
 
                 int retval = 0;
                 int i = 0;

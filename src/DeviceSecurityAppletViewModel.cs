@@ -43,14 +43,17 @@ namespace TALTEVAN
         {
             try
             {
-                // Empty, non-digit or negative text, or a number above 4294967295, fails here. Any
-                // exception thrown by Login also lands in the catch and shows the same message.
+                // Empty, non-digit or negative text, or a number above 4294967295, fails here.
                 uint pass = uint.Parse(parameter.ToString());
                 ActiveDevice.Tag.Login(pass);
             }
-            catch( Exception )
+            catch (Exception e) when (e is FormatException || e is OverflowException)
             {
                 MessageBox.Show("Please, insert a numeric password");
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show("Unable to log in: " + e.Message);
             }
         }
 

@@ -122,6 +122,8 @@ namespace TALTEVAN
                 // Reordering by name replaces _allSignals with a new list after each signal.
                 _allSignals = _allSignals.OrderBy(x => x.Name).ToList();
             }
+            _readonlySignals = null;
+            OnPropertyChanged("Signals");
         }
 
         /// <summary>
@@ -130,6 +132,9 @@ namespace TALTEVAN
         /// </summary>
         protected override void UpdateActiveDevice(Device d, bool forceUpdate = false)
         {
+            // The unit left behind stops reporting here
+            if (_device != null && (d == null || _device.MAC != d.MAC))
+                _device.Tag.StatusNotifyCb = null;
             if (d != null)
             {
                 if (_device==null || _device.MAC != d.MAC)

@@ -294,7 +294,9 @@ namespace TALTEVAN
 
             }
             _devices.Clear();
-            
+            _devicesCount = _devices.Count;
+            OnPropertyChanged("DevicesCount");
+
             Workspace.This.DiscoverDevices.Execute(null);
         }
 
@@ -345,7 +347,9 @@ namespace TALTEVAN
             Device d = (Device)parameter;
             d.Tag.Disconnect();
             _devices.Remove(d);
-           
+            _devicesCount = _devices.Count;
+            OnPropertyChanged("DevicesCount");
+
             Workspace.This.DeleteDevice.Execute(null);
 
         }

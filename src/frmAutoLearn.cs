@@ -216,7 +216,9 @@ namespace TALTEVAN
         private void Window_Closing(object sender, CancelEventArgs e)
         {
             // This also runs after Send RCF closes the window. Assigning the same command again
-            // has no further effect.
+            // has no further effect. A learn still running is stopped, as Stop does.
+            if (b_stop.IsEnabled)
+                activeDevice.Tag.StopAutoLearnMode();
             activeDevice.Tag.InsertLog = oldCommand;        // restore behavior after closing popup       
         }
 

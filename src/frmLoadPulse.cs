@@ -37,6 +37,7 @@ namespace TALTEVAN
             // Text that is not valid Base64 gives null, and the click does nothing and shows no
             // message.
             byte[] irPulseArray = fromBase64ToByteArray(tb_pulse.Text);
+            lb_rcf.Items.Clear();
             if (irPulseArray != null)
             {
                 IRRecognizer.IrRecognizerError irRecognizerError = IRRecognizer.IrRecognizerError.NoError;
