@@ -426,14 +426,14 @@ namespace TALTEVAN
                 if (decodedM0 == null)
                     return result;
 
-                if ((decodedM0[8] != (Byte)0xfe) ||
-                    (decodedM0[9] != (Byte)0xa5) ||
-                    (decodedM0[10] != (Byte)0x1b) ||
-                    (decodedM0[11] != (Byte)0x1e) ||
-                    (decodedM0[12] != (Byte)0x01) ||
-                    (decodedM0[13] != (Byte)0x23) ||
-                    (decodedM0[14] != (Byte)0x45) ||
-                    (decodedM0[15] != (Byte)0x67))
+                if ((decodedM0[8] != 0xfe) ||
+                    (decodedM0[9] != 0xa5) ||
+                    (decodedM0[10] != 0x1b) ||
+                    (decodedM0[11] != 0x1e) ||
+                    (decodedM0[12] != 0x01) ||
+                    (decodedM0[13] != 0x23) ||
+                    (decodedM0[14] != 0x45) ||
+                    (decodedM0[15] != 0x67))
                 {
                     return result;
                 }
@@ -780,9 +780,9 @@ namespace TALTEVAN
 
                             int count = 0;
                             Byte b;
-                            while ((b = pSReader.ReadByte()) != (Byte)10)
+                            while ((b = pSReader.ReadByte()) != 10)
                             {
-                                if ((b != (Byte)13) && (b != (Byte)10))
+                                if ((b != 13) && (b != 10))
                                     receiveBuffer[count++] = b;
                             }
 
@@ -820,7 +820,7 @@ namespace TALTEVAN
                                     while (count < finalBuffer.Length)
                                     {
                                         Byte b1 = finalBuffer[count];
-                                        if ((b1 != (Byte)13) && (b1 != (Byte)10))
+                                        if ((b1 != 13) && (b1 != 10))
                                             fragBuffer[messageLen++] = b1;
                                         else
                                         {
@@ -828,7 +828,7 @@ namespace TALTEVAN
                                             {
                                                 Byte[] rptBuffer = new byte[messageLen];
                                                 Array.Copy(fragBuffer, rptBuffer, messageLen);
-                                                worker.ReportProgress((Int32)1, rptBuffer);
+                                                worker.ReportProgress(1, rptBuffer);
                                             }
                                             messageLen = 0;
                                         }
@@ -838,18 +838,18 @@ namespace TALTEVAN
                                     {
                                         Byte[] rptBuffer = new byte[messageLen];
                                         Array.Copy(fragBuffer, rptBuffer, messageLen);
-                                        worker.ReportProgress((Int32)1, rptBuffer);
+                                        worker.ReportProgress(1, rptBuffer);
                                     }
 
                                 }
                                 else
                                 {
-                                    worker.ReportProgress((Int32)0, escapedBuffer);
+                                    worker.ReportProgress(0, escapedBuffer);
                                 }
                             }
                             else
                             {
-                                worker.ReportProgress((Int32)0, escapedBuffer);
+                                worker.ReportProgress(0, escapedBuffer);
                             }
                         }
                         catch (System.IO.IOException)
@@ -1035,10 +1035,10 @@ namespace TALTEVAN
 
             while (i < buffLen)
             {
-                if ((buffer[i] == (Byte)0xfe) ||
-                    (buffer[i] == (Byte)0x0d) ||
-                    (buffer[i] == (Byte)0x0a) ||
-                    (buffer[i] == (Byte)0x00))
+                if ((buffer[i] == 0xfe) ||
+                    (buffer[i] == 0x0d) ||
+                    (buffer[i] == 0x0a) ||
+                    (buffer[i] == 0x00))
                 {
                     escapeLen += 2;
                 }
@@ -1058,10 +1058,10 @@ namespace TALTEVAN
 
                 while (i < buffLen)
                 {
-                    if ((buffer[i] == (Byte)0xfe) ||
-                        (buffer[i] == (Byte)0x0d) ||
-                        (buffer[i] == (Byte)0x0a) ||
-                        (buffer[i] == (Byte)0x00))
+                    if ((buffer[i] == 0xfe) ||
+                        (buffer[i] == 0x0d) ||
+                        (buffer[i] == 0x0a) ||
+                        (buffer[i] == 0x00))
                     {
                         t[j++] = 0xfe;
                         switch (buffer[i])
@@ -1096,7 +1096,7 @@ namespace TALTEVAN
 
             while (i < buffer.Length)
             {
-                if (buffer[i] == (Byte)0xfe)
+                if (buffer[i] == 0xfe)
                 {
                     i++;
                 }
@@ -1115,7 +1115,7 @@ namespace TALTEVAN
 
                 while (j < t.Length)
                 {
-                    if (buffer[i] == (Byte)0xfe)
+                    if (buffer[i] == 0xfe)
                     {
                         i++;
                         switch (buffer[i])
@@ -1170,14 +1170,14 @@ namespace TALTEVAN
             {
                 crc ^= data[i];
                 
-                crc = (ushort)(((crc & 1) != 0) ? (ushort)((crc >> 1) ^ 0xA001) : (ushort)(crc >> 1));
-                crc = (ushort)(((crc & 1) != 0) ? (ushort)((crc >> 1) ^ 0xA001) : (ushort)(crc >> 1));
-                crc = (ushort)(((crc & 1) != 0) ? (ushort)((crc >> 1) ^ 0xA001) : (ushort)(crc >> 1));
-                crc = (ushort)(((crc & 1) != 0) ? (ushort)((crc >> 1) ^ 0xA001) : (ushort)(crc >> 1));
-                crc = (ushort)(((crc & 1) != 0) ? (ushort)((crc >> 1) ^ 0xA001) : (ushort)(crc >> 1));
-                crc = (ushort)(((crc & 1) != 0) ? (ushort)((crc >> 1) ^ 0xA001) : (ushort)(crc >> 1));
-                crc = (ushort)(((crc & 1) != 0) ? (ushort)((crc >> 1) ^ 0xA001) : (ushort)(crc >> 1));
-                crc = (ushort)(((crc & 1) != 0) ? (ushort)((crc >> 1) ^ 0xA001) : (ushort)(crc >> 1));
+                crc = ((crc & 1) != 0) ? (ushort)((crc >> 1) ^ 0xA001) : (ushort)(crc >> 1);
+                crc = ((crc & 1) != 0) ? (ushort)((crc >> 1) ^ 0xA001) : (ushort)(crc >> 1);
+                crc = ((crc & 1) != 0) ? (ushort)((crc >> 1) ^ 0xA001) : (ushort)(crc >> 1);
+                crc = ((crc & 1) != 0) ? (ushort)((crc >> 1) ^ 0xA001) : (ushort)(crc >> 1);
+                crc = ((crc & 1) != 0) ? (ushort)((crc >> 1) ^ 0xA001) : (ushort)(crc >> 1);
+                crc = ((crc & 1) != 0) ? (ushort)((crc >> 1) ^ 0xA001) : (ushort)(crc >> 1);
+                crc = ((crc & 1) != 0) ? (ushort)((crc >> 1) ^ 0xA001) : (ushort)(crc >> 1);
+                crc = ((crc & 1) != 0) ? (ushort)((crc >> 1) ^ 0xA001) : (ushort)(crc >> 1);
 
                 i++;
             }
