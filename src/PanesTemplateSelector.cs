@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Xceed.Wpf.AvalonDock.Layout;
 
 namespace TALTEVAN
 {
@@ -22,8 +21,6 @@ namespace TALTEVAN
         /// </summary>
         public override DataTemplate SelectTemplate(object item, DependencyObject container)
         {
-            var itemAsLayoutContent = item as LayoutContent;
-
             if (item is DeviceSignalsAppletViewModel)
                 return DeviceSignalsAppletTemplate;
             if (item is DeviceConfigAppletViewModel)

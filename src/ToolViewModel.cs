@@ -1,7 +1,6 @@
 namespace TALTEVAN
 {
     using System.Windows;
-    using Xceed.Wpf.AvalonDock.Layout;
 
     /// <summary>
     /// Name is fixed at construction and is also the initial Title.
