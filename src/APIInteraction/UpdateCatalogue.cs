@@ -300,10 +300,7 @@ namespace TALTEVAN.APIInteraction
 
                 case 5:
                     // Delete temp files
-                    foreach (string key in tempFilesPaths.Keys)
-                    {
-                        if (File.Exists(tempFilesPaths[key])) File.Delete(tempFilesPaths[key]);
-                    }
+                    DeleteTempFiles();
 
                     // Finish
                     resultOk = true;
@@ -316,8 +313,7 @@ namespace TALTEVAN.APIInteraction
 
             // An operation that ended early leaves no temp files either
             if (hasEnded)
-                foreach (string path in tempFilesPaths.Values)
-                    if (File.Exists(path)) File.Delete(path);
+                DeleteTempFiles();
 
             if (step > 5) progressPercent = 100;
             else progressPercent = step * 100 / 5;
@@ -500,11 +496,7 @@ namespace TALTEVAN.APIInteraction
 
                     case 6:
                         // Delete temp files
-                        foreach (string path in tempFilesPaths.Values)
-                        {
-                            if (File.Exists(path)) File.Delete(path);
-                        }
-                        tempFilesPaths.Clear();
+                        DeleteTempFiles();
 
                         if (indexCatalogue < lstFam.Length - 1)
                         {
@@ -548,8 +540,7 @@ namespace TALTEVAN.APIInteraction
 
             // An operation that ended early leaves no temp files either
             if (hasEnded)
-                foreach (string path in tempFilesPaths.Values)
-                    if (File.Exists(path)) File.Delete(path);
+                DeleteTempFiles();
 
             if (step > 8) progressPercent = 100;
             else progressPercent = step * 100 / 8;
@@ -558,6 +549,15 @@ namespace TALTEVAN.APIInteraction
             else if (step == 2) progressOperation = Resources.text093;
 
             return hasEnded;
+        }
+
+        private void DeleteTempFiles()
+        {
+            foreach (string path in tempFilesPaths.Values)
+            {
+                if (File.Exists(path)) File.Delete(path);
+            }
+            tempFilesPaths.Clear();
         }
 
         public override bool DoStep(out int progressPercent, out string progressOperation)
