@@ -281,11 +281,7 @@ namespace TALTEVAN
             Tuple<uint, byte[]> t = (Tuple<uint, byte[]>)e.Argument;
             Tuple<BackgroundWorker, uint, uint> tData = new Tuple<BackgroundWorker, uint, uint>((BackgroundWorker)sender, t.Item1, (uint)t.Item2.Length);
 
-            if (ClientConnection != null)
-            {
-                ClientConnection.binaryXFER(t.Item1, t.Item2, binaryXferCallback, tData);
-            }
-            else if (Connect())
+            if (ClientConnection != null || Connect())
             {
                 ClientConnection.binaryXFER(t.Item1, t.Item2, binaryXferCallback, tData);
             }
@@ -323,11 +319,7 @@ namespace TALTEVAN
             Tuple<uint, byte[]> t = (Tuple<uint, byte[]>)e.Argument;
             Tuple<BackgroundWorker, uint, uint> tData = new Tuple<BackgroundWorker, uint, uint>((BackgroundWorker)sender, t.Item1, (uint)t.Item2.Length);
 
-            if (ClientConnection != null)
-            {
-                ClientConnection.PostXFER(t.Item1, t.Item2, binaryXferCallback, tData);
-            }
-            else if (Connect())
+            if (ClientConnection != null || Connect())
             {
                 ClientConnection.PostXFER(t.Item1, t.Item2, binaryXferCallback, tData);
             }
